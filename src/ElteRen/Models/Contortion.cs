@@ -1,0 +1,9 @@
+namespace ElteRen.Models;
+
+public enum Contortion
+{
+    Closed,
+    Clamshell,
+    Tent,
+    Tablet,
+}

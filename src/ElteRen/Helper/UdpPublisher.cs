@@ -1,7 +1,6 @@
 using CladdCommon.Helper;
 using Microsoft.Extensions.DependencyInjection;
 using System.Net.Sockets;
-using CladdCommon.Logic;
 using System.Text;
 using ElteRen.Interfaces;
 using Microsoft.Extensions.Logging;

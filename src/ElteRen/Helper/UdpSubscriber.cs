@@ -1,5 +1,4 @@
 using CladdCommon.Helper;
-using CladdCommon.Logic;
 using ElteRen.Models;
 using System.Net.Sockets;
 using System.Net;

@@ -1,5 +1,4 @@
 using System;
-using CladdCommon.Logic;
 using ElteRen.Models;
 using Windows.Devices.Sensors;
 

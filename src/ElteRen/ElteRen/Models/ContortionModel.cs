@@ -1,6 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
-using PellaviaCommon.Helper;
+using CladdCommon.Helper;
 using ElteRen.Helper;
 using ElteRen.Interfaces;
 using Microsoft.Extensions.Logging;

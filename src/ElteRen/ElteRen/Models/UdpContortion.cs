@@ -1,5 +1,5 @@
 using System;
-using PellaviaCommon.Helper;
+using CladdCommon.Helper;
 using ElteRen.Helper;
 using ElteRen.Interfaces;
 using Microsoft.Extensions.Logging;

@@ -22,7 +22,7 @@ public class FakeVoipDeviceModel : VoipDetectionDeviceModelBase
     {
         HostHelper.AppHost.Services.GetRequiredService<ICLMMDeviceEnumerator>();
 
-        ShouldAddFakeVoidApps = device.IsBrinovelApoEnabled || device.Flow == DataFlow.Capture;
+        ShouldAddFakeVoidApps = device.IsCirrusApoEnabled || device.Flow == DataFlow.Capture;
     }
 
     private static List<string> GetVoipAppsFromFeatureToggle()

@@ -11,24 +11,24 @@ namespace CladdCommon.Helper;
 
 public static class HostHelper
 {
-    public static IHost AppHost { get; set; } = null!;
+    private static IHost _appHost = null!;
+
+    /// <summary>The program's host; setting it points LogHelper.Logger at the host's logging.</summary>
+    public static IHost AppHost
+    {
+        get => _appHost;
+        set
+        {
+            _appHost = value;
+            LogHelper.Logger = value.Services.GetRequiredService<ILoggerFactory>().CreateLogger("ElteRen");
+        }
+    }
 }
 
 public static class LogHelper
 {
-    private static (IHost? Host, ILogger Logger) _cache = (null, NullLogger.Instance);
-
-    /// <summary>Logs through the logging of HostHelper.AppHost; nowhere while it is not set.</summary>
-    public static ILogger Logger
-    {
-        get
-        {
-            var cache = _cache;
-            if (cache.Host != HostHelper.AppHost)
-                _cache = cache = (HostHelper.AppHost, HostHelper.AppHost?.Services.GetRequiredService<ILoggerFactory>().CreateLogger("ElteRen") ?? NullLogger.Instance);
-            return cache.Logger;
-        }
-    }
+    /// <summary>Logs through the logging of HostHelper.AppHost; nowhere before that is set.</summary>
+    public static ILogger Logger { get; internal set; } = NullLogger.Instance;
 
     /// <summary>Stands in for the Windows Event Viewer: the text goes to the log.</summary>
     public static void ToEventViewer(string text) => Logger.LogInformation("Event Viewer: {text}", text);

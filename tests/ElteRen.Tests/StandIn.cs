@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using CladdCommon.Helper;
+using CladdCoreAudioExtensions.Helper;
 using ElteRen.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -119,13 +120,13 @@ public sealed class StandIn : IDisposable
     public T Get<T>() where T : notnull => _host!.Services.GetRequiredService<T>();
 
     public void WriteFxProperties(string keys, string id = SpeakerId) =>
-        WriteWhole(FxPropertiesFile, $"[{id[(id.LastIndexOf('.') + 1)..]}]\n{keys}\n");
+        WriteWhole(FxPropertiesFile, $"[{DeviceHelper.GuidFromId(id)}]\n{keys}\n");
 
     /// <summary>The value of a key that ApoHelper wrote for the device, or null.</summary>
     public string? Fx(string key, string id = SpeakerId)
     {
         var text = File.Exists(FxPropertiesFile) ? ReadWhileUnlocked(FxPropertiesFile) : "";
-        var guid = Regex.Escape(id[(id.LastIndexOf('.') + 1)..]);
+        var guid = Regex.Escape(DeviceHelper.GuidFromId(id));
         var match = Regex.Match(text, $@"^\[{guid}\][^\[]*?^{Regex.Escape(key)} = (.*?)\r?$", RegexOptions.Multiline);
         return match.Success ? match.Groups[1].Value : null;
     }

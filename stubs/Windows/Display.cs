@@ -6,6 +6,10 @@ namespace Vanara.PInvoke;
 
 public static class Gdi32
 {
+    // Stands in for the system message text that kernel32's FormatMessage gives a Win32Error when it is written out;
+    // there is no kernel32 here, so the text is the error code.
+    static Gdi32() => ErrorHelper.AddErrorMessageLookupFunction<Win32Error>((code, lib) => $"0x{code:X8}");
+
     public enum QDC : uint
     {
         QDC_ALL_PATHS = 1,

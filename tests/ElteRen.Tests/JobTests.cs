@@ -122,6 +122,18 @@ public class JobTests
     }
 
     [Fact]
+    public void WithNoDisplayTheDisplayOrientationIsLandscape()
+    {
+        using var standIn = new StandIn();
+        standIn.Edit("[Display]\nRotation = 90", "");
+        standIn.BuildHost();
+        using var model = new OrientationModel();
+
+        Assert.Equal(DisplayOrientation.Landscape, model.DisplayOrientation);
+        Assert.Contains("GetDisplayConfigBufferSizes failed", standIn.Logs);
+    }
+
+    [Fact]
     public void OverrideTogglesSwapInTheFakesThatFollowTheirValues()
     {
         using var standIn = new StandIn("OverrideContortion = true\nFakeContortionValue = Tablet\n" +

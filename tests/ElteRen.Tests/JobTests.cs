@@ -53,6 +53,31 @@ public class JobTests
     }
 
     [Fact]
+    public void UseCasesComeFromTheStagingFolderOnlyWhenOthersCannotWriteThere()
+    {
+        var stagingFolder = Directory.CreateDirectory(@"c:\temp\").FullName;
+        File.WriteAllText(Path.Combine(stagingFolder, "staged.ini"), "[Staged]\nendpoints = Speakers\nefx = EFX_STAGED");
+        try
+        {
+            foreach (var othersCanWrite in new[] { true, false })
+            {
+                var mode = File.GetUnixFileMode(stagingFolder) & ~(UnixFileMode.GroupWrite | UnixFileMode.OtherWrite);
+                File.SetUnixFileMode(stagingFolder, othersCanWrite ? mode | UnixFileMode.OtherWrite : mode);
+                using var standIn = new StandIn(useCases: null);
+                standIn.Edit("Flow = Render", "Flow = Capture");
+                standIn.BuildHost();
+
+                var useCases = standIn.Get<UseCaseSelector>().UseCaseOptions.UseCases;
+                Assert.Equal(othersCanWrite ? [] : ["Staged"], useCases.Select(useCase => useCase.Name));
+            }
+        }
+        finally
+        {
+            Directory.Delete(stagingFolder, recursive: true);
+        }
+    }
+
+    [Fact]
     public void AConditionChangeSelectsAnotherUseCase()
     {
         using var standIn = new StandIn();

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Threading;
 using CladdCommon.Helper;
 using CladdCoreAudioExtensions.Models;
@@ -90,12 +93,12 @@ public sealed class UseCaseSelector : TimerProviderBase
 	{
 
 		// Check for TELVEVEX config file override in either the directory indicated by the feature toggle,
-		// the current TELVEVEX installation directory, or a staging directory (typically c:\temp).
+		// the current TELVEVEX installation directory, or a staging directory (typically c:\temp) that only administrators can write to.
 		// If a TELVEVEX override config file isn't found, see if an APO config file exists in the registry related to any connected APO devices,
 		// otherwise fall back to an empty collection of UseCases.
 		var ucoDynamic = UseCaseOptions.FromSingleIniOrDirectoryOfInis(FeatureToggles.Instance.GetFeatureValue(FeatureToggles.Feature.UseCaseConfigFile)) ??
 						 UseCaseOptions.FromSingleIniOrDirectoryOfInis(AppContext.BaseDirectory) ??
-						 UseCaseOptions.FromSingleIniOrDirectoryOfInis(TEMP_DIR) ??
+						 (IsWritableOnlyByAdministrators(TEMP_DIR) ? UseCaseOptions.FromSingleIniOrDirectoryOfInis(TEMP_DIR) : null) ??
 						 UseCaseOptions.FromRegistry(_deviceManager.GetPlaybackDevices()) ??
 						 UseCaseOptions.Empty();
 
@@ -107,6 +110,29 @@ public sealed class UseCaseSelector : TimerProviderBase
 		}
 		
 		return ucoDynamic;
+	}
+
+	/// <summary>
+	///     Whether only administrators and the system can put files in the folder, so that use cases found there may be written to the devices.
+	/// </summary>
+	private static bool IsWritableOnlyByAdministrators(string folder)
+	{
+		if (!Directory.Exists(folder))
+			return false;
+
+		if (!OperatingSystem.IsWindows())
+			return (File.GetUnixFileMode(folder) & (UnixFileMode.GroupWrite | UnixFileMode.OtherWrite)) == 0;
+
+		static bool IsAdministratorOrSystem(IdentityReference? identity) => identity is SecurityIdentifier sid
+			&& (sid.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || sid.IsWellKnown(WellKnownSidType.LocalSystemSid));
+
+		var security = new DirectoryInfo(folder).GetAccessControl();
+		return IsAdministratorOrSystem(security.GetOwner(typeof(SecurityIdentifier)))
+			&& security.GetAccessRules(true, true, typeof(SecurityIdentifier)).OfType<FileSystemAccessRule>().All(rule =>
+				rule.AccessControlType == AccessControlType.Deny
+				|| rule.PropagationFlags.HasFlag(PropagationFlags.InheritOnly)
+				|| (rule.FileSystemRights & (FileSystemRights.CreateFiles | FileSystemRights.ChangePermissions | FileSystemRights.TakeOwnership)) == 0
+				|| IsAdministratorOrSystem(rule.IdentityReference));
 	}
 
 	private void ConditionsChanged(object? sender, EventArgs e)

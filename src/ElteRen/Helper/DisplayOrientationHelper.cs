@@ -110,7 +110,7 @@ public static class DisplayOrientationHelper
             FriendlyName = deviceName.monitorFriendlyDeviceName;
             OutputTechnology = deviceName.outputTechnology;
             Orientation = RotationToDisplayOrientation(pathInfo.targetInfo.rotation);
-            IntegratedDisplay = (int)deviceName.outputTechnology == int.MinValue;
+            IntegratedDisplay = deviceName.outputTechnology == DISPLAYCONFIG_VIDEO_OUTPUT_TECHNOLOGY.DISPLAYCONFIG_OUTPUT_TECHNOLOGY_INTERNAL;
         }
 
         private static DisplayOrientation RotationToDisplayOrientation(DISPLAYCONFIG_ROTATION rotation)

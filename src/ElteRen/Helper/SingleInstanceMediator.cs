@@ -16,7 +16,7 @@ public class SingleInstanceMediator
         _singleInstanceHandle.Reset();
     }
 
-    public Task<bool> WaitForSignalAsync(int timeoutMs = -1)
+    public Task<bool> WaitForSignalAsync(int timeoutMs = Timeout.Infinite)
     {
         return Task.Run(() => _singleInstanceHandle.WaitOne(timeoutMs));
     }

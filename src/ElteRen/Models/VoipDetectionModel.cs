@@ -75,10 +75,10 @@ public abstract class VoipDetectionModelBase : TimerProviderBase, IProvideVoipDe
                     return $"No processes detected";
                 }
 
-                List<string> l = ["Processes detected:"];
-                l.AddRange(_currentVoipAppModels.Values.Select(model => $"{model}"));
+                List<string> lines = ["Processes detected:"];
+                lines.AddRange(_currentVoipAppModels.Values.Select(model => $"{model}"));
 
-                return string.Join($"{Environment.NewLine}\t", l);
+                return string.Join($"{Environment.NewLine}\t", lines);
             }
         }
     }
@@ -228,8 +228,8 @@ public abstract class VoipDetectionModelBase : TimerProviderBase, IProvideVoipDe
         // Wait for up to 2 seconds for the init task to finish;
         // spawning a thread here is not ideal but throwing an
         // unhandled exception is even more not ideal.
-        var rVal = _initializationTask.Wait(TimeSpan.FromSeconds(2));
-        LogHelper.Logger.LogInformation("Disposing VDM, init wait time out: {t}", rVal);
+        var initCompleted = _initializationTask.Wait(TimeSpan.FromSeconds(2));
+        LogHelper.Logger.LogInformation("Disposing VDM, init wait time out: {t}", initCompleted);
 
         _deviceManager.DeviceChanged -= OnDeviceChanged;
 

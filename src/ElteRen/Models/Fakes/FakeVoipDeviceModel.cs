@@ -11,18 +11,18 @@ namespace ElteRen.Models.Fakes;
 public class FakeVoipDeviceModel : VoipDetectionDeviceModelBase
 {
     public override IEnumerable<string> VoipExes =>
-        ShouldAddFakeVoidApps
+        ShouldAddFakeVoipApps
             ? GetVoipAppsFromFeatureToggle()
             : [];
 
     public override bool IsFake => true;
-    private bool ShouldAddFakeVoidApps { get; }
+    private bool ShouldAddFakeVoipApps { get; }
 
     public FakeVoipDeviceModel(ApoDevice device) : base(device)
     {
         HostHelper.AppHost.Services.GetRequiredService<ICLMMDeviceEnumerator>();
 
-        ShouldAddFakeVoidApps = device.IsCirrusApoEnabled || device.Flow == DataFlow.Capture;
+        ShouldAddFakeVoipApps = device.IsCirrusApoEnabled || device.Flow == DataFlow.Capture;
     }
 
     private static List<string> GetVoipAppsFromFeatureToggle()

@@ -55,21 +55,21 @@ public class UseCaseOptions
 		DisplayOrientation      displayOrientation,
 		bool                    systemHasRecordingDevice)
 	{
-		var usesSavedFormFactor = UseCases.Where(uc => uc.Endpoints.Contains(device.FormFactor)).ToArray();
+		var useCasesForFormFactor = UseCases.Where(uc => uc.Endpoints.Contains(device.FormFactor)).ToArray();
 
-		if (usesSavedFormFactor.Length == 0)
+		if (useCasesForFormFactor.Length == 0)
 		{
 			LogHelper.Logger.LogError("No use-cases available for device {device}", DeviceHelper.GetDeviceInfoString(device));
 			return null;
 		}
 
-		return usesSavedFormFactor.FirstOrDefault(useCase =>
+		return useCasesForFormFactor.FirstOrDefault(useCase =>
 			IsConditionMatch(useCase.Endpoints,           device.FormFactor)       &&
 			IsConditionMatch(useCase.Contortions,         contortion)              &&
 			IsConditionMatch(useCase.Orientations,        orientation)             &&
 			IsConditionMatch(useCase.DisplayOrientations, displayOrientation)      &&
 			IsAppOrProcessMatch(device.Id, voipAppModels, systemHasRecordingDevice, useCase),
-			usesSavedFormFactor[^1]);
+			useCasesForFormFactor[^1]);
 	}
 
 	private static bool IsConditionMatch<T>(ICollection<T> conditionsList, T currentState) => conditionsList.Count == 0 || conditionsList.Contains(currentState);

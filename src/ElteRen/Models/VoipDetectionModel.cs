@@ -72,7 +72,7 @@ public abstract class VoipDetectionModelBase : TimerProviderBase, IProvideVoipDe
             {
                 if (_currentVoipAppModels.Count == 0)
                 {
-                    return $"No processes detected";
+                    return "No processes detected";
                 }
 
                 List<string> lines = ["Processes detected:"];

@@ -33,7 +33,7 @@ public class FakeVoipDeviceModel : VoipDetectionDeviceModelBase
 
         var fakeApps = toggles.Split(',').Select(s => s.Trim());
 
-        var list = new List<string> { };
+        var list = new List<string>();
 
         foreach (var app in fakeApps)
             if (VoipAppsHelper.IsVoipExe(app))

@@ -8,7 +8,7 @@ using Windows.Devices.Sensors;
 
 namespace ElteRen.Tests;
 
-/// <summary>The rules, branches and error paths that the jobs rest on.</summary>
+/// <summary>The rules, branches and error paths that the service rests on.</summary>
 public class RuleTests
 {
     private const string HeadphonesId = "{0.0.0.00000000}.{11111111-0000-0000-0000-000000000004}";

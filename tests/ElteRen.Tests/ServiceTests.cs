@@ -12,8 +12,8 @@ using Windows.Devices.Sensors;
 
 namespace ElteRen.Tests;
 
-/// <summary>One test a job of the program (shared/JOBS.md), through its own classes joined as the program joins them.</summary>
-public class JobTests
+/// <summary>What the service does, one test each, through its own classes joined as the program joins them.</summary>
+public class ServiceTests
 {
     [Fact]
     public void StartLogsTheConditionsWritesTheSelectedTuningsAndStops()
